@@ -146,7 +146,7 @@ public partial class MainWindow : Window
 
             // Sort issues by severity and display
             var sortedIssues = report.Issues
-                .OrderByDescending(i => i.Severity)
+                .OrderBy(i => i.Severity)
                 .ToList();
 
             foreach (var issue in sortedIssues)
@@ -232,8 +232,7 @@ public partial class MainWindow : Window
             // Update UI
             Dispatcher.Invoke(() =>
             {
-                // Items are not cleared before this call, so the old issues stay listed next to
-                // the new report.
+                ResultsItems.Items.Clear();
                 DisplayResults(_currentReport);
 
                 MessageBox.Show(

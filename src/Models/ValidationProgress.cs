@@ -191,9 +191,9 @@ public class ValidationReport
             
             // Detailed issues
             markdown.AppendLine("## Detailed Issues");
-            // This sorts by the enum's underlying value, so the highest-valued severity comes
-            // first. The order depends on how IssueSeverity is declared.
-            foreach (var issue in Issues.OrderByDescending(i => i.Severity))
+            // This sorts by the enum's underlying value; IssueSeverity is declared from Critical
+            // (lowest) to Low, so the most severe issues come first.
+            foreach (var issue in Issues.OrderBy(i => i.Severity))
             {
                 markdown.AppendLine($"### {issue.Type} - {issue.ObjectName}");
                 markdown.AppendLine($"- **Severity:** {issue.Severity}");

@@ -348,12 +348,12 @@ namespace TordeVik.DatabaseValidator.Services
                     {
                         report.AddIssue(new ValidationIssue(
                             IssueType.MissingColumn,
-                            $"{tableName}.{columnName}",
+                            tableName,
                             $"Column '{columnName}' is missing from table '{tableName}'")
                         {
                             Severity = IssueSeverity.High,
-                            ExpectedValue = expectedType,
-                            ActualValue = "MISSING",
+                            ExpectedValue = columnName,
+                            ActualValue = expectedType,
                             AffectedFeature = GetAffectedFeature(tableName),
                             FixScript = $"ALTER TABLE [dbo].[{tableName}] ADD [{columnName}] {expectedType} NULL;",
                             IsAutoFixable = true
