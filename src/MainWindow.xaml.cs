@@ -13,8 +13,8 @@ namespace TordeVik.DatabaseValidator;
 
 public partial class MainWindow : Window
 {
-    private readonly TordeVikValidator _validator;
-    private readonly DatabaseFixer _fixer;
+    private TordeVikValidator _validator;
+    private DatabaseFixer _fixer;
     private readonly ILogger<MainWindow> _logger;
     private ValidationReport? _currentReport;
 
@@ -341,8 +341,6 @@ public partial class MainWindow : Window
             // A one-issue report is wrapped so the batch fixer can handle a single issue.
             var fixedCount = await _fixer.FixIssuesAsync(new ValidationReport { Issues = { issue } });
 
-            // When nothing was fixed, the button stays on the hourglass and disabled, and no error
-            // is shown.
             if (fixedCount > 0)
             {
                 // Re-validate after the fix
@@ -363,6 +361,18 @@ public partial class MainWindow : Window
                         _currentReport.Issues.Any(i => i.IsAutoFixable);
                 });
             }
+            else
+            {
+                // Nothing was applied, so the error is shown and the issue can be tried again.
+                MessageBox.Show(
+                    "The fix was not applied.",
+                    "Error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+
+                button.IsEnabled = true;
+                button.Content = "Fix";
+            }
         }
         catch (Exception ex)
         {
@@ -378,7 +388,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// This only reports the choice; the services keep the connection string they were built with.
+    /// The validator and the fixer are built again on the chosen connection string.
     /// </summary>
     private void ConnectionSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -393,6 +403,10 @@ public partial class MainWindow : Window
                 // was.
                 if (!string.IsNullOrEmpty(connectionString))
                 {
+                    _validator = new TordeVikValidator(connectionString,
+                        App.ServiceProvider!.GetRequiredService<ILogger<TordeVikValidator>>());
+                    _fixer = new DatabaseFixer(connectionString,
+                        App.ServiceProvider!.GetRequiredService<ILogger<DatabaseFixer>>());
                     StatusText.Text = $"Using {item.Content} connection";
                 }
             }

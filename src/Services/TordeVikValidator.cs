@@ -153,9 +153,8 @@ namespace TordeVik.DatabaseValidator.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Validation failed");
-                // Only unexpected failures reach this point and are logged and rethrown. Metadata
-                // query failures are caught inside the Get... helpers and give empty results
-                // instead.
+                // Failures, metadata query failures from the Get... helpers included, are logged
+                // and rethrown, so a failed query never passes for a missing or valid schema.
                 throw;
             }
         }
@@ -168,7 +167,7 @@ namespace TordeVik.DatabaseValidator.Services
                 await connection.OpenAsync(cancellationToken);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogError(ex, "Connection failed");
                 return false;
@@ -176,8 +175,8 @@ namespace TordeVik.DatabaseValidator.Services
         }
 
         /// <summary>
-        /// Returns dbo base table names, compared case-insensitively. Any error is logged and an
-        /// empty or partial set is returned, which makes every expected table look missing.
+        /// Returns dbo base table names, compared case-insensitively. Any error is logged and
+        /// rethrown.
         /// </summary>
         private async Task<HashSet<string>> GetExistingTablesAsync(CancellationToken cancellationToken)
         {
@@ -205,6 +204,7 @@ namespace TordeVik.DatabaseValidator.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting tables");
+                throw;
             }
 
             return tables;
@@ -213,7 +213,7 @@ namespace TordeVik.DatabaseValidator.Services
         /// <summary>
         /// Builds table -&gt; column -&gt; DATA_TYPE for dbo, with case-insensitive keys at both
         /// levels. INFORMATION_SCHEMA.COLUMNS also lists view columns, so a view with an expected
-        /// table's name would pass here. On error the map is empty or partial.
+        /// table's name would pass here. Any error is logged and rethrown.
         /// </summary>
         private async Task<Dictionary<string, Dictionary<string, string>>> GetExistingColumnsAsync(CancellationToken cancellationToken)
         {
@@ -254,6 +254,7 @@ namespace TordeVik.DatabaseValidator.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting columns");
+                throw;
             }
 
             return result;
@@ -346,6 +347,14 @@ namespace TordeVik.DatabaseValidator.Services
 
                     if (!tableColumns.TryGetValue(columnName, out string? actualType))
                     {
+                        // A bare nvarchar or decimal is nvarchar(1) or decimal(18,0) in T-SQL, so
+                        // the added column gets a size that keeps text and fractions.
+                        string columnDefinition = expectedType switch
+                        {
+                            "nvarchar" => "nvarchar(255)",
+                            "decimal" => "decimal(18,2)",
+                            _ => expectedType
+                        };
                         report.AddIssue(new ValidationIssue(
                             IssueType.MissingColumn,
                             tableName,
@@ -353,9 +362,9 @@ namespace TordeVik.DatabaseValidator.Services
                         {
                             Severity = IssueSeverity.High,
                             ExpectedValue = columnName,
-                            ActualValue = expectedType,
+                            ActualValue = columnDefinition,
                             AffectedFeature = GetAffectedFeature(tableName),
-                            FixScript = $"ALTER TABLE [dbo].[{tableName}] ADD [{columnName}] {expectedType} NULL;",
+                            FixScript = $"ALTER TABLE [dbo].[{tableName}] ADD [{columnName}] {columnDefinition} NULL;",
                             IsAutoFixable = true
                         });
                     }
@@ -446,7 +455,7 @@ namespace TordeVik.DatabaseValidator.Services
 
         /// <summary>
         /// Collects names of non-primary-key indexes on user tables in every schema, not only dbo.
-        /// A same-named index elsewhere counts as present. On error the set is empty.
+        /// A same-named index elsewhere counts as present. Any error is logged and rethrown.
         /// </summary>
         private async Task<HashSet<string>> GetExistingIndexesAsync(CancellationToken cancellationToken)
         {
@@ -480,6 +489,7 @@ namespace TordeVik.DatabaseValidator.Services
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error getting indexes");
+                throw;
             }
 
             return indexes;

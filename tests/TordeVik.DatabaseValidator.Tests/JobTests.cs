@@ -68,7 +68,7 @@ public class JobTests
             "WrongColumnType Users.IsActive High manual",
             "MissingIndex IX_Users_Email Medium fixable",
         }, Describe(report));
-        Assert.Equal(("Email", "nvarchar"), (report.Issues[1].ExpectedValue, report.Issues[1].ActualValue));
+        Assert.Equal(("Email", "nvarchar(255)"), (report.Issues[1].ExpectedValue, report.Issues[1].ActualValue));
         Assert.Equal((1, 2, 1, 0), (report.CriticalIssues, report.HighIssues, report.MediumIssues, report.LowIssues));
         Assert.False(report.IsHealthy);
         Assert.Equal(47, report.TotalObjectsChecked);
@@ -99,6 +99,13 @@ public class JobTests
             "MissingTable FinInvoices Critical manual",
             "WrongColumnType Users.IsActive High manual",
         }, Describe(await _validator.ValidateTordeVikAsync()));
+
+        // A bare nvarchar would be nvarchar(1) and cut every value to one character.
+        using var connection = new SqlConnection(ConnectionString);
+        connection.Open();
+        using var length = new SqlCommand(@"SELECT CHARACTER_MAXIMUM_LENGTH FROM INFORMATION_SCHEMA.COLUMNS
+            WHERE TABLE_SCHEMA = 'dbo' AND TABLE_NAME = 'Users' AND COLUMN_NAME = 'Email'", connection);
+        Assert.Equal(255, Convert.ToInt32(length.ExecuteScalar()));
     }
 
     [Fact]
@@ -142,7 +149,7 @@ public class JobTests
         var details = markdown[markdown.IndexOf("## Detailed Issues")..];
         Assert.StartsWith("## Detailed Issues" + Environment.NewLine + "### MissingTable - FinInvoices", details);
         Assert.True(details.IndexOf("Severity:** High") < details.IndexOf("Severity:** Medium"));
-        Assert.Contains("ALTER TABLE [dbo].[Users] ADD [Email] nvarchar NULL;", details);
+        Assert.Contains("ALTER TABLE [dbo].[Users] ADD [Email] nvarchar(255) NULL;", details);
 
         using var json = JsonDocument.Parse(report.ToJson());
         Assert.Equal(4, json.RootElement.GetProperty("TotalIssues").GetInt32());
