@@ -325,7 +325,7 @@ public partial class MainWindow : Window
         var result = MessageBox.Show(
             $"Fix issue: {issue.Description}\n\n" +
             $"Script: {issue.FixScript}\n\n" +
-            $"Continue?",
+            "Continue?",
             "Fix Individual Issue",
             MessageBoxButton.YesNo,
             MessageBoxImage.Question);
@@ -344,8 +344,7 @@ public partial class MainWindow : Window
             if (fixedCount > 0)
             {
                 // Re-validate after the fix
-                var newReport = await _validator.ValidateTordeVikAsync();
-                _currentReport = newReport;
+                _currentReport = await _validator.ValidateTordeVikAsync();
 
                 // Refresh display
                 Dispatcher.Invoke(() =>
